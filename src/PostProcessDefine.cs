@@ -1,0 +1,9 @@
+namespace PostReconProcess
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class PostProcessDefine
+    {
+    }
+}
