@@ -60,7 +60,7 @@ namespace PostReconProcess
         /// </summary>
         public static bool SaveCardiacReorientation_InputFile(string strFilePath, AutoCardiacReorientationParams param)
         {
-            string beliefInputFilePath = AlgorithmHelper.AlgorithmReconTemplatesPath + "\\AutoCardiacReorientation.par";
+            string beliefInputFilePath = Path.Combine(AlgorithmHelper.AlgorithmReconTemplatesPath, "AutoCardiacReorientation.par");
             if (!File.Exists(beliefInputFilePath))
             {
                 return false;

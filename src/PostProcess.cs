@@ -9,6 +9,7 @@ using DicomFileAPI;
 using Dicom;
 using NovelPathHelper;
 using Utils2020;
+using CardiacReorientationAlgorithm;
 
 namespace PostReconProcess
 {
@@ -125,9 +126,9 @@ namespace PostReconProcess
                         for (int i = 0; i < nWidth; ++i)
                         {
                             //linear interpolation
-                            double XOnOriginal = Math.Round((i - dScaleCenter[0]) * dInverseScaleFactor + dScaleCenter[0]);
-                            double YOnOriginal = Math.Round((j - dScaleCenter[1]) * dInverseScaleFactor + dScaleCenter[1]);
-                            double ZOnOriginal = Math.Round((k - dScaleCenter[2]) * dInverseScaleFactor + dScaleCenter[2]);
+                            double XOnOriginal = (i - dScaleCenter[0]) * dInverseScaleFactor + dScaleCenter[0];
+                            double YOnOriginal = (j - dScaleCenter[1]) * dInverseScaleFactor + dScaleCenter[1];
+                            double ZOnOriginal = (k - dScaleCenter[2]) * dInverseScaleFactor + dScaleCenter[2];
 
                             double XOnOrgCeil = Math.Ceiling(XOnOriginal);
                             double YOnOrgCeil = Math.Ceiling(YOnOriginal);
@@ -154,8 +155,8 @@ namespace PostReconProcess
                                 double pixelN100 = origianlData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
                                 double pixelN110 = origianlData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
 
-                                double alpha = XOnOriginal-XOnOrgFloor;
-                                double beta = YOnOriginal-YOnOrgFloor;
+                                double alpha = 1 - (XOnOriginal-XOnOrgFloor);
+                                double beta = 1 - (YOnOriginal-YOnOrgFloor);
                                 double gamma = ZOnOriginal-ZOnOrgFloor;
 
                                 double value = (pixelO000 * alpha * beta * gamma + pixelO010 * alpha * (1 - beta) * gamma +
@@ -351,7 +352,7 @@ namespace PostReconProcess
             #region //serial
             for (int i = 0; i < nTimeSlots; ++i)
             {
-                string filePathInTestMode = "";
+                string filePathInTestMode = Path.GetTempFileName();
                 using (BinaryWriter b = new BinaryWriter(File.Open(filePathInTestMode, FileMode.Create)))
                 {
                     b.Write(rawCompanionInByteArray_evenSpread[i]);
@@ -379,10 +380,10 @@ namespace PostReconProcess
                     tempCar.strRotatedDataPathFileName = filePathInTestMode + ".out.img";
                 }
 
-                bool retCode = AutoCardiacReorientationParams_InputFile.SaveCardiacReorientation_InputFile("", tempCar);
+                bool retCode = AutoCardiacReorientationParams_InputFile.SaveCardiacReorientation_InputFile(filePathInTestMode + ".par", tempCar);
                 if (retCode)
                 {
-                    int nRet = 0x00000000;
+                    int nRet = AutoCardiacReorientation.Run(filePathInTestMode + ".par");
                     switch (nRet)
                     {
                         // Only this status reads the result file; any other status adds a null
