@@ -98,11 +98,17 @@ namespace CardiacReorientationAlgorithm
                 dCenter[a] /= dSum;
             }
 
-            // Intensity-weighted covariance about the centre, the spacings applied.
+            // Offset of voxel (i, j, k) from the centre, the spacings applied.
+            double[] offset(int i, int j, int k)
+            {
+                return new double[] { (i - dCenter[0]) * dSpacing[0], (j - dCenter[1]) * dSpacing[1], (k - dCenter[2]) * dSpacing[2] };
+            }
+
+            // Intensity-weighted covariance about the centre.
             double[,] dCovariance = new double[3, 3];
             forEachVoxel((i, j, k, n) =>
             {
-                double[] d = { (i - dCenter[0]) * dSpacing[0], (j - dCenter[1]) * dSpacing[1], (k - dCenter[2]) * dSpacing[2] };
+                double[] d = offset(i, j, k);
                 for (int a = 0; a < 3; ++a)
                 {
                     for (int b = 0; b < 3; ++b)
@@ -141,7 +147,7 @@ namespace CardiacReorientationAlgorithm
                 // Each output voxel reads the source voxel that the transposed matrix maps it to.
                 forEachVoxel((i, j, k, n) =>
                 {
-                    double[] d = { (i - dCenter[0]) * dSpacing[0], (j - dCenter[1]) * dSpacing[1], (k - dCenter[2]) * dSpacing[2] };
+                    double[] d = offset(i, j, k);
                     int[] nSource = new int[3];
                     for (int a = 0; a < 3; ++a)
                     {

@@ -9,12 +9,7 @@ namespace Utils2020
 {
     public static class utils
     {
-        public static byte[] GetBytes(double[] data)
-        {
-            return MemoryMarshal.AsBytes(data.AsSpan()).ToArray();
-        }
-
-        public static byte[] GetBytes(ushort[] data)
+        public static byte[] GetBytes<T>(T[] data) where T : struct
         {
             return MemoryMarshal.AsBytes(data.AsSpan()).ToArray();
         }
