@@ -76,7 +76,7 @@ namespace PostReconProcess
     }
 
     /// <summary>
-    /// All int-returning methods give -1 for invalid input and 0 otherwise.
+    /// All int-returning methods give -1 for invalid input or a failed output image, and 0 otherwise.
     /// </summary>
     public interface IPostReconProcess
     {

@@ -22,7 +22,8 @@ namespace PostReconProcess
 
         /// <summary>
         /// Nearest-neighbour scaling about dScaleCenter (x, y, z in voxels); samples outside the
-        /// volume become nBackgroundVal. Returns -1 when inst is null, otherwise 0.
+        /// volume become nBackgroundVal. Returns -1 when inst is null or the output image can't be
+        /// created, otherwise 0.
         /// </summary>
         public int doScalingNN(NovelInstance inst, double dScaleFactor, double[] dScaleCenter, ref NovelInstance scaledInst, ushort nBackgroundVal = 0)
         {
@@ -32,64 +33,68 @@ namespace PostReconProcess
             }
 
             m_mtxAtomicOP.WaitOne();
-
-            ushort[] origianlData = inst.GetPixelData<ushort>();
-            ushort[] outputData = new ushort[origianlData.Length];
-
-            int nFrameNum = inst.GetFrameCount();
-
-            int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
-            int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
-
-            int nWidth = inst.Width;
-            int nHeight = inst.Height;
-            int nNumSlices = inst.GetFrameCount();
-            // Inverse mapping: output voxel i reads source (i - c) / s + c, e.g. s = 2, c = 32, i
-            // = 40 reads 36.
-            double dInverseScaleFactor = 1.0 / dScaleFactor;
-            // Factors within 0.1% of 1 skip resampling and copy the data unchanged.
-            if (dInverseScaleFactor > 1.001 || dScaleFactor > 1.001)
+            try
             {
-                for (int k = 0; k < nNumSlices; ++k)
-                {
-                    for (int j = 0; j < nHeight; ++j )
-                    {
-                        for (int i = 0; i < nWidth; ++i)
-                        {
-                            //nearest-neighbor interpolation
-                            int XOnOriginal = (int)Math.Round((i - dScaleCenter[0]) * dInverseScaleFactor + dScaleCenter[0]);
-                            int YOnOriginal = (int)Math.Round((j - dScaleCenter[1]) * dInverseScaleFactor + dScaleCenter[1]);
-                            int ZOnOriginal = (int)Math.Round((k - dScaleCenter[2]) * dInverseScaleFactor + dScaleCenter[2]);
+                ushort[] origianlData = inst.GetPixelData<ushort>();
+                ushort[] outputData = new ushort[origianlData.Length];
 
-                            if (ZOnOriginal >= 0 && ZOnOriginal < nNumSlices &&
-                                YOnOriginal >= 0 && YOnOriginal < nHeight &&
-                                XOnOriginal >= 0 && XOnOriginal < nWidth)
+                int nFrameNum = inst.GetFrameCount();
+
+                int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
+                int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
+
+                int nWidth = inst.Width;
+                int nHeight = inst.Height;
+                int nNumSlices = inst.GetFrameCount();
+                // Inverse mapping: output voxel i reads source (i - c) / s + c, e.g. s = 2, c = 32, i
+                // = 40 reads 36.
+                double dInverseScaleFactor = 1.0 / dScaleFactor;
+                // Factors within 0.1% of 1 skip resampling and copy the data unchanged.
+                if (dInverseScaleFactor > 1.001 || dScaleFactor > 1.001)
+                {
+                    for (int k = 0; k < nNumSlices; ++k)
+                    {
+                        for (int j = 0; j < nHeight; ++j )
+                        {
+                            for (int i = 0; i < nWidth; ++i)
                             {
-                                outputData[i + j * nWidth + k * nWidth * nHeight] = origianlData[XOnOriginal + YOnOriginal * nWidth+ ZOnOriginal * nWidth * nHeight];
-                            }
-                            else
-                            {
-                                outputData[i + j * nWidth + k * nWidth * nHeight] = nBackgroundVal;
+                                //nearest-neighbor interpolation
+                                int XOnOriginal = (int)Math.Round((i - dScaleCenter[0]) * dInverseScaleFactor + dScaleCenter[0]);
+                                int YOnOriginal = (int)Math.Round((j - dScaleCenter[1]) * dInverseScaleFactor + dScaleCenter[1]);
+                                int ZOnOriginal = (int)Math.Round((k - dScaleCenter[2]) * dInverseScaleFactor + dScaleCenter[2]);
+
+                                if (ZOnOriginal >= 0 && ZOnOriginal < nNumSlices &&
+                                    YOnOriginal >= 0 && YOnOriginal < nHeight &&
+                                    XOnOriginal >= 0 && XOnOriginal < nWidth)
+                                {
+                                    outputData[i + j * nWidth + k * nWidth * nHeight] = origianlData[XOnOriginal + YOnOriginal * nWidth+ ZOnOriginal * nWidth * nHeight];
+                                }
+                                else
+                                {
+                                    outputData[i + j * nWidth + k * nWidth * nHeight] = nBackgroundVal;
+                                }
                             }
                         }
                     }
                 }
-            }
-            else
-            {
-                for (int i = 0; i < outputData.Length; ++i)
+                else
                 {
-                    outputData[i] = origianlData[i];
+                    for (int i = 0; i < outputData.Length; ++i)
+                    {
+                        outputData[i] = origianlData[i];
+                    }
                 }
-            }
 
-            scaledInst = new NovelInstance($"{DateTime.Now:O}", null);                       
-            bool rslt = scaledInst.CreateImage<ushort>(
-                inst.Width, inst.Height, inst.GetBitsAllocated(),
-                inst.GetBitsStored(), Convert.ToUInt16(inst.imagePixelModule.HighBit), inst.IsSigned(), outputData);
-            // The mutex is released only on the normal path; an exception above leaves it held.
-            m_mtxAtomicOP.ReleaseMutex();
-            return 0;
+                scaledInst = new NovelInstance($"{DateTime.Now:O}", null);                       
+                bool rslt = scaledInst.CreateImage<ushort>(
+                    inst.Width, inst.Height, inst.GetBitsAllocated(),
+                    inst.GetBitsStored(), Convert.ToUInt16(inst.imagePixelModule.HighBit), inst.IsSigned(), outputData);
+                return rslt ? 0 : -1;
+            }
+            finally
+            {
+                m_mtxAtomicOP.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -104,92 +109,96 @@ namespace PostReconProcess
             }
 
             m_mtxAtomicOP.WaitOne();
-
-            ushort[] origianlData = inst.GetPixelData<ushort>();
-            ushort[] outputData = new ushort[origianlData.Length];
-
-            int nFrameNum = inst.GetFrameCount();
-
-            int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
-            int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
-
-            int nWidth = inst.Width;
-            int nHeight = inst.Height;
-            int nNumSlices = inst.GetFrameCount();
-            double dInverseScaleFactor = 1.0 / dScaleFactor;
-            if (dInverseScaleFactor > 1.001 || dScaleFactor > 1.001)
+            try
             {
-                for (int k = 0; k < nNumSlices; ++k)
+                ushort[] origianlData = inst.GetPixelData<ushort>();
+                ushort[] outputData = new ushort[origianlData.Length];
+
+                int nFrameNum = inst.GetFrameCount();
+
+                int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
+                int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
+
+                int nWidth = inst.Width;
+                int nHeight = inst.Height;
+                int nNumSlices = inst.GetFrameCount();
+                double dInverseScaleFactor = 1.0 / dScaleFactor;
+                if (dInverseScaleFactor > 1.001 || dScaleFactor > 1.001)
                 {
-                    for (int j = 0; j < nHeight; ++j)
+                    for (int k = 0; k < nNumSlices; ++k)
                     {
-                        for (int i = 0; i < nWidth; ++i)
+                        for (int j = 0; j < nHeight; ++j)
                         {
-                            //linear interpolation
-                            double XOnOriginal = (i - dScaleCenter[0]) * dInverseScaleFactor + dScaleCenter[0];
-                            double YOnOriginal = (j - dScaleCenter[1]) * dInverseScaleFactor + dScaleCenter[1];
-                            double ZOnOriginal = (k - dScaleCenter[2]) * dInverseScaleFactor + dScaleCenter[2];
-
-                            double XOnOrgCeil = Math.Ceiling(XOnOriginal);
-                            double YOnOrgCeil = Math.Ceiling(YOnOriginal);
-                            double ZOnOrgCeil = Math.Ceiling(ZOnOriginal);
-
-                            double XOnOrgFloor = Math.Floor(XOnOriginal);
-                            double YOnOrgFloor = Math.Floor(YOnOriginal);
-                            double ZOnOrgFloor = Math.Floor(ZOnOriginal);
-
-                            // Both floor and ceiling neighbours must lie inside the volume, so the
-                            // outer edge voxels get the background value.
-                            if (ZOnOrgFloor >= 0 && ZOnOrgCeil < nNumSlices &&
-                                YOnOrgFloor >= 0 && YOnOrgCeil < nHeight &&
-                                XOnOrgFloor >= 0 && XOnOrgCeil < nWidth)
+                            for (int i = 0; i < nWidth; ++i)
                             {
-                                //interpolation
-                                double pixelO000 = origianlData[(int)(XOnOrgFloor + YOnOrgFloor * nWidth + ZOnOrgCeil * nWidth * nHeight)];
-                                double pixelO010 = origianlData[(int)(XOnOrgFloor + YOnOrgCeil * nWidth + ZOnOrgCeil * nWidth * nHeight)];
-                                double pixelO100 = origianlData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgCeil * nWidth * nHeight)];
-                                double pixelO110 = origianlData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+                                //linear interpolation
+                                double XOnOriginal = (i - dScaleCenter[0]) * dInverseScaleFactor + dScaleCenter[0];
+                                double YOnOriginal = (j - dScaleCenter[1]) * dInverseScaleFactor + dScaleCenter[1];
+                                double ZOnOriginal = (k - dScaleCenter[2]) * dInverseScaleFactor + dScaleCenter[2];
 
-                                double pixelN000 = origianlData[(int)(XOnOrgFloor + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
-                                double pixelN010 = origianlData[(int)(XOnOrgFloor + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
-                                double pixelN100 = origianlData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
-                                double pixelN110 = origianlData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+                                double XOnOrgCeil = Math.Ceiling(XOnOriginal);
+                                double YOnOrgCeil = Math.Ceiling(YOnOriginal);
+                                double ZOnOrgCeil = Math.Ceiling(ZOnOriginal);
 
-                                double alpha = 1 - (XOnOriginal-XOnOrgFloor);
-                                double beta = 1 - (YOnOriginal-YOnOrgFloor);
-                                double gamma = ZOnOriginal-ZOnOrgFloor;
+                                double XOnOrgFloor = Math.Floor(XOnOriginal);
+                                double YOnOrgFloor = Math.Floor(YOnOriginal);
+                                double ZOnOrgFloor = Math.Floor(ZOnOriginal);
 
-                                double value = (pixelO000 * alpha * beta * gamma + pixelO010 * alpha * (1 - beta) * gamma +
-                                               pixelO100 * (1 - alpha) * beta * gamma + pixelO110 * (1 - alpha) * (1 - beta) * gamma +
-                                               pixelN000 * alpha * beta * (1 - gamma) + pixelN010 * alpha * (1 - beta) * (1 - gamma) +
-                                               pixelN100 * (1 - alpha) * beta * (1 - gamma) + pixelN110 * (1 - alpha) * (1 - beta) * (1 - gamma));
-                                // The cast truncates toward zero; the weights sum to 1, so the
-                                // result stays within the ushort range.
-                                outputData[i + j * nWidth + k * nWidth * nHeight] = (ushort)value;
-                            }
-                            else
-                            {
-                                outputData[i + j * nWidth + k * nWidth * nHeight] = nBackgroundVal;
+                                // Both floor and ceiling neighbours must lie inside the volume, so the
+                                // outer edge voxels get the background value.
+                                if (ZOnOrgFloor >= 0 && ZOnOrgCeil < nNumSlices &&
+                                    YOnOrgFloor >= 0 && YOnOrgCeil < nHeight &&
+                                    XOnOrgFloor >= 0 && XOnOrgCeil < nWidth)
+                                {
+                                    //interpolation
+                                    double pixelO000 = origianlData[(int)(XOnOrgFloor + YOnOrgFloor * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+                                    double pixelO010 = origianlData[(int)(XOnOrgFloor + YOnOrgCeil * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+                                    double pixelO100 = origianlData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+                                    double pixelO110 = origianlData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+
+                                    double pixelN000 = origianlData[(int)(XOnOrgFloor + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+                                    double pixelN010 = origianlData[(int)(XOnOrgFloor + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+                                    double pixelN100 = origianlData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+                                    double pixelN110 = origianlData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+
+                                    double alpha = 1 - (XOnOriginal-XOnOrgFloor);
+                                    double beta = 1 - (YOnOriginal-YOnOrgFloor);
+                                    double gamma = ZOnOriginal-ZOnOrgFloor;
+
+                                    double value = (pixelO000 * alpha * beta * gamma + pixelO010 * alpha * (1 - beta) * gamma +
+                                                   pixelO100 * (1 - alpha) * beta * gamma + pixelO110 * (1 - alpha) * (1 - beta) * gamma +
+                                                   pixelN000 * alpha * beta * (1 - gamma) + pixelN010 * alpha * (1 - beta) * (1 - gamma) +
+                                                   pixelN100 * (1 - alpha) * beta * (1 - gamma) + pixelN110 * (1 - alpha) * (1 - beta) * (1 - gamma));
+                                    // The cast truncates toward zero; the weights sum to 1, so the
+                                    // result stays within the ushort range.
+                                    outputData[i + j * nWidth + k * nWidth * nHeight] = (ushort)value;
+                                }
+                                else
+                                {
+                                    outputData[i + j * nWidth + k * nWidth * nHeight] = nBackgroundVal;
+                                }
                             }
                         }
                     }
                 }
-            }
-            else
-            {
-                for (int i = 0; i < outputData.Length; ++i)
+                else
                 {
-                    outputData[i] = origianlData[i];
+                    for (int i = 0; i < outputData.Length; ++i)
+                    {
+                        outputData[i] = origianlData[i];
+                    }
                 }
+
+                scaledInst = new NovelInstance($"{DateTime.Now:O}", null);                 
+                bool rslt = scaledInst.CreateImage<ushort>(
+                    inst.Width, inst.Height, inst.GetBitsAllocated(),
+                    inst.GetBitsStored(), Convert.ToUInt16(inst.imagePixelModule.HighBit), inst.IsSigned(), outputData);
+                return rslt ? 0 : -1;
             }
-
-            scaledInst = new NovelInstance($"{DateTime.Now:O}", null);                 
-            bool rslt = scaledInst.CreateImage<ushort>(
-                inst.Width, inst.Height, inst.GetBitsAllocated(),
-                inst.GetBitsStored(), Convert.ToUInt16(inst.imagePixelModule.HighBit), inst.IsSigned(), outputData);
-
-            m_mtxAtomicOP.ReleaseMutex();
-            return 0;
+            finally
+            {
+                m_mtxAtomicOP.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -205,38 +214,42 @@ namespace PostReconProcess
             }
 
             m_mtxAtomicOP.WaitOne();
-            ushort[] origianlData = inst.GetPixelData<ushort>();
-            ushort[] thresholdedData = new ushort[origianlData.Length];
-
-            int nFrameNum = inst.GetFrameCount();
-
-            int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
-            int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
+            try
             {
-                // Max() throws on an empty pixel array, and that would happen while the mutex is
-                // held.
-                double dThresholdVal = dThresholdValInPercent * origianlData.Max();
-                for (int i = 0; i < thresholdedData.Length; ++i)
+                ushort[] origianlData = inst.GetPixelData<ushort>();
+                ushort[] thresholdedData = new ushort[origianlData.Length];
+
+                int nFrameNum = inst.GetFrameCount();
+
+                int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
+                int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
                 {
-                    if (origianlData[i] < dThresholdVal)
+                    // Max() throws on an empty pixel array.
+                    double dThresholdVal = dThresholdValInPercent * origianlData.Max();
+                    for (int i = 0; i < thresholdedData.Length; ++i)
                     {
-                        thresholdedData[i] = usBackgroundVal;
-                    }
-                    else
-                    {
-                        thresholdedData[i] = origianlData[i];
+                        if (origianlData[i] < dThresholdVal)
+                        {
+                            thresholdedData[i] = usBackgroundVal;
+                        }
+                        else
+                        {
+                            thresholdedData[i] = origianlData[i];
+                        }
                     }
                 }
+
+                thresholdedInst = new NovelInstance($"{DateTime.Now:O}", null);
+
+                bool rslt = thresholdedInst.CreateImage<ushort>(
+                    inst.Width, inst.Height, inst.GetBitsAllocated(),
+                    inst.GetBitsStored(), Convert.ToUInt16(inst.imagePixelModule.HighBit), inst.IsSigned(), thresholdedData);
+                return rslt ? 0 : -1;
             }
-
-            thresholdedInst = new NovelInstance($"{DateTime.Now:O}", null);
-
-            bool rslt = thresholdedInst.CreateImage<ushort>(
-                inst.Width, inst.Height, inst.GetBitsAllocated(),
-                inst.GetBitsStored(), Convert.ToUInt16(inst.imagePixelModule.HighBit), inst.IsSigned(), thresholdedData);
-
-            m_mtxAtomicOP.ReleaseMutex();
-            return 0;
+            finally
+            {
+                m_mtxAtomicOP.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -263,50 +276,53 @@ namespace PostReconProcess
             }
 
             m_mtxAtomicOP.WaitOne();
-
-            int nFrameNum = inst.GetFrameCount();
-            int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
-            ushort[] originalData = inst.GetPixelData<ushort>();
-            ushort[] processedData = new ushort[originalData.Length];
-
-            //Masking
-            int XDelta = bCentering ? (int)param.CenterOnAxisX - inst.Width / 2 : 0;
-            int YDelta = bCentering ? (int)param.CenterOnAxisY - inst.Height / 2 : 0;
-            int ZDelta = bCentering ? (int)param.CenterOnAxisZ - nFrameNum / 2 : 0;
-            for (int k = 0; k < nFrameNum; ++k)
+            try
             {
-                for (int j = 0; j < inst.Height; ++j)
+                int nFrameNum = inst.GetFrameCount();
+                int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
+                ushort[] originalData = inst.GetPixelData<ushort>();
+                ushort[] processedData = new ushort[originalData.Length];
+
+                //Masking
+                int XDelta = bCentering ? (int)param.CenterOnAxisX - inst.Width / 2 : 0;
+                int YDelta = bCentering ? (int)param.CenterOnAxisY - inst.Height / 2 : 0;
+                int ZDelta = bCentering ? (int)param.CenterOnAxisZ - nFrameNum / 2 : 0;
+                for (int k = 0; k < nFrameNum; ++k)
                 {
-                    for (int i = 0; i < inst.Width; ++i)
+                    for (int j = 0; j < inst.Height; ++j)
                     {
-                        // Source voxels shifted out of the volume are set to the background value.
-                        if (bKeepInternal && i + XDelta >= 0 && i + XDelta < inst.Width && j + YDelta >= 0 && j + YDelta < inst.Height &&
-                            k + ZDelta >= 0 && k + ZDelta < nFrameNum && param.IsPointInMask(i + XDelta, j + YDelta, k + ZDelta)
-                            ||
-                            !bKeepInternal && i + XDelta >= 0 && i + XDelta < inst.Width && j + YDelta >= 0 && j + YDelta < inst.Height &&
-                            k + ZDelta >= 0 && k + ZDelta < nFrameNum && param.IsPointOutsideMask(i + XDelta, j + YDelta, k + ZDelta))
+                        for (int i = 0; i < inst.Width; ++i)
                         {
-                            processedData[i + j * inst.Width + k * inst.Width * inst.Height] =
-                            originalData[(i + XDelta) + (j + YDelta) * inst.Width + (k + ZDelta) * inst.Width * inst.Height];
-                        }
-                        else
-                        {
-                            processedData[i + j * inst.Width + k * inst.Width * inst.Height] = usBackgroundVal;
+                            // Source voxels shifted out of the volume are set to the background value.
+                            if (bKeepInternal && i + XDelta >= 0 && i + XDelta < inst.Width && j + YDelta >= 0 && j + YDelta < inst.Height &&
+                                k + ZDelta >= 0 && k + ZDelta < nFrameNum && param.IsPointInMask(i + XDelta, j + YDelta, k + ZDelta)
+                                ||
+                                !bKeepInternal && i + XDelta >= 0 && i + XDelta < inst.Width && j + YDelta >= 0 && j + YDelta < inst.Height &&
+                                k + ZDelta >= 0 && k + ZDelta < nFrameNum && param.IsPointOutsideMask(i + XDelta, j + YDelta, k + ZDelta))
+                            {
+                                processedData[i + j * inst.Width + k * inst.Width * inst.Height] =
+                                originalData[(i + XDelta) + (j + YDelta) * inst.Width + (k + ZDelta) * inst.Width * inst.Height];
+                            }
+                            else
+                            {
+                                processedData[i + j * inst.Width + k * inst.Width * inst.Height] = usBackgroundVal;
+                            }
                         }
                     }
                 }
+
+                //Create New Instance
+                maskedInst = new NovelInstance($"{DateTime.Now:O}", null);
+
+                bool rslt = maskedInst.CreateImage<ushort>(
+                    inst.Width, inst.Height, inst.GetBitsAllocated(),
+                    inst.GetBitsStored(), Convert.ToUInt16(inst.imagePixelModule.HighBit), inst.IsSigned(), processedData);
+                return rslt ? 0 : -1;
             }
-
-            //Create New Instance
-            maskedInst = new NovelInstance($"{DateTime.Now:O}", null);
-
-            bool rslt = maskedInst.CreateImage<ushort>(
-                inst.Width, inst.Height, inst.GetBitsAllocated(),
-                inst.GetBitsStored(), Convert.ToUInt16(inst.imagePixelModule.HighBit), inst.IsSigned(), processedData);
-
-            m_mtxAtomicOP.ReleaseMutex();
-
-            return 0;
+            finally
+            {
+                m_mtxAtomicOP.ReleaseMutex();
+            }
         }
 
         private List<CardiacReorientationInfo> m_infos = new List<CardiacReorientationInfo>();

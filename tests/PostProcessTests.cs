@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using NovelImageObjectNS;
 
 namespace PostReconProcess.Tests
@@ -23,6 +24,10 @@ namespace PostReconProcess.Tests
             Assert.Equal(0, m_process.doScalingNN(inst, 0.5, new double[] { 8, 8, 2 }, ref scaled, 7));
             Assert.Equal(7, scaled.GetPixelData<ushort>()[Volumes.index(scaled, 0, 8, 2)]);
             Assert.Equal(121, scaled.GetPixelData<ushort>()[Volumes.index(scaled, 10, 8, 2)]);
+
+            // A call that throws still releases the lock, so a call from another thread runs.
+            Assert.Throws<NullReferenceException>(() => m_process.doScalingNN(inst, 2, null, ref scaled));
+            Assert.True(Task.Run(() => m_process.doScalingNN(inst, 2, new double[] { 8, 8, 2 }, ref scaled)).Wait(10000));
         }
 
         [Fact]
