@@ -60,15 +60,15 @@ namespace PostReconProcess
         /// </summary>
         public static bool SaveCardiacReorientation_InputFile(string strFilePath, AutoCardiacReorientationParams param)
         {
-            string beliefInputFilePath = Path.Combine(AlgorithmHelper.AlgorithmReconTemplatesPath, "AutoCardiacReorientation.par");
-            if (!File.Exists(beliefInputFilePath))
+            string strTemplateFilePath = Path.Combine(AlgorithmHelper.AlgorithmReconTemplatesPath, "AutoCardiacReorientation.par");
+            if (!File.Exists(strTemplateFilePath))
             {
                 return false;
             }
 
             try
             {
-                using (StreamReader rInput = new StreamReader(beliefInputFilePath, Encoding.Default))
+                using (StreamReader rInput = new StreamReader(strTemplateFilePath, Encoding.Default))
                 {
                     using (StreamWriter writer = new StreamWriter(strFilePath))
                     {

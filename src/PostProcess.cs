@@ -35,8 +35,8 @@ namespace PostReconProcess
             m_mtxAtomicOP.WaitOne();
             try
             {
-                ushort[] origianlData = inst.GetPixelData<ushort>();
-                ushort[] outputData = new ushort[origianlData.Length];
+                ushort[] originalData = inst.GetPixelData<ushort>();
+                ushort[] outputData = new ushort[originalData.Length];
 
                 int nFrameNum = inst.GetFrameCount();
 
@@ -67,7 +67,7 @@ namespace PostReconProcess
                                     YOnOriginal >= 0 && YOnOriginal < nHeight &&
                                     XOnOriginal >= 0 && XOnOriginal < nWidth)
                                 {
-                                    outputData[i + j * nWidth + k * nWidth * nHeight] = origianlData[XOnOriginal + YOnOriginal * nWidth+ ZOnOriginal * nWidth * nHeight];
+                                    outputData[i + j * nWidth + k * nWidth * nHeight] = originalData[XOnOriginal + YOnOriginal * nWidth+ ZOnOriginal * nWidth * nHeight];
                                 }
                                 else
                                 {
@@ -81,7 +81,7 @@ namespace PostReconProcess
                 {
                     for (int i = 0; i < outputData.Length; ++i)
                     {
-                        outputData[i] = origianlData[i];
+                        outputData[i] = originalData[i];
                     }
                 }
 
@@ -111,8 +111,8 @@ namespace PostReconProcess
             m_mtxAtomicOP.WaitOne();
             try
             {
-                ushort[] origianlData = inst.GetPixelData<ushort>();
-                ushort[] outputData = new ushort[origianlData.Length];
+                ushort[] originalData = inst.GetPixelData<ushort>();
+                ushort[] outputData = new ushort[originalData.Length];
 
                 int nFrameNum = inst.GetFrameCount();
 
@@ -151,15 +151,15 @@ namespace PostReconProcess
                                     XOnOrgFloor >= 0 && XOnOrgCeil < nWidth)
                                 {
                                     //interpolation
-                                    double pixelO000 = origianlData[(int)(XOnOrgFloor + YOnOrgFloor * nWidth + ZOnOrgCeil * nWidth * nHeight)];
-                                    double pixelO010 = origianlData[(int)(XOnOrgFloor + YOnOrgCeil * nWidth + ZOnOrgCeil * nWidth * nHeight)];
-                                    double pixelO100 = origianlData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgCeil * nWidth * nHeight)];
-                                    double pixelO110 = origianlData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+                                    double pixelO000 = originalData[(int)(XOnOrgFloor + YOnOrgFloor * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+                                    double pixelO010 = originalData[(int)(XOnOrgFloor + YOnOrgCeil * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+                                    double pixelO100 = originalData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgCeil * nWidth * nHeight)];
+                                    double pixelO110 = originalData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgCeil * nWidth * nHeight)];
 
-                                    double pixelN000 = origianlData[(int)(XOnOrgFloor + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
-                                    double pixelN010 = origianlData[(int)(XOnOrgFloor + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
-                                    double pixelN100 = origianlData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
-                                    double pixelN110 = origianlData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+                                    double pixelN000 = originalData[(int)(XOnOrgFloor + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+                                    double pixelN010 = originalData[(int)(XOnOrgFloor + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+                                    double pixelN100 = originalData[(int)(XOnOrgCeil + YOnOrgFloor * nWidth + ZOnOrgFloor * nWidth * nHeight)];
+                                    double pixelN110 = originalData[(int)(XOnOrgCeil + YOnOrgCeil * nWidth + ZOnOrgFloor * nWidth * nHeight)];
 
                                     double alpha = 1 - (XOnOriginal-XOnOrgFloor);
                                     double beta = 1 - (YOnOriginal-YOnOrgFloor);
@@ -185,7 +185,7 @@ namespace PostReconProcess
                 {
                     for (int i = 0; i < outputData.Length; ++i)
                     {
-                        outputData[i] = origianlData[i];
+                        outputData[i] = originalData[i];
                     }
                 }
 
@@ -216,8 +216,8 @@ namespace PostReconProcess
             m_mtxAtomicOP.WaitOne();
             try
             {
-                ushort[] origianlData = inst.GetPixelData<ushort>();
-                ushort[] thresholdedData = new ushort[origianlData.Length];
+                ushort[] originalData = inst.GetPixelData<ushort>();
+                ushort[] thresholdedData = new ushort[originalData.Length];
 
                 int nFrameNum = inst.GetFrameCount();
 
@@ -225,16 +225,16 @@ namespace PostReconProcess
                 int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
                 {
                     // Max() throws on an empty pixel array.
-                    double dThresholdVal = dThresholdValInPercent * origianlData.Max();
+                    double dThresholdVal = dThresholdValInPercent * originalData.Max();
                     for (int i = 0; i < thresholdedData.Length; ++i)
                     {
-                        if (origianlData[i] < dThresholdVal)
+                        if (originalData[i] < dThresholdVal)
                         {
                             thresholdedData[i] = usBackgroundVal;
                         }
                         else
                         {
-                            thresholdedData[i] = origianlData[i];
+                            thresholdedData[i] = originalData[i];
                         }
                     }
                 }
@@ -368,15 +368,15 @@ namespace PostReconProcess
             #region //serial
             for (int i = 0; i < nTimeSlots; ++i)
             {
-                string filePathInTestMode = Path.GetTempFileName();
-                using (BinaryWriter b = new BinaryWriter(File.Open(filePathInTestMode, FileMode.Create)))
+                string strTempFilePath = Path.GetTempFileName();
+                using (BinaryWriter b = new BinaryWriter(File.Open(strTempFilePath, FileMode.Create)))
                 {
                     b.Write(rawCompanionInByteArray_evenSpread[i]);
                 }
 
                 AutoCardiacReorientationParams tempCar = new AutoCardiacReorientationParams();
                 {
-                    tempCar.strInputRawDataPathFileName = filePathInTestMode;
+                    tempCar.strInputRawDataPathFileName = strTempFilePath;
                     tempCar.nInputOffset = 0;
                     tempCar.nWidth = inst.Width;
                     tempCar.nHeight = inst.Height;
@@ -390,16 +390,16 @@ namespace PostReconProcess
                     // Throws if the dataset has no recognised Manufacturer.
                     tempCar.nManufacturerID = AutoCardiacReorientationParams.getManufacturerID(strManufactureName);
 
-                    tempCar.strOutputParameterPathFileName = filePathInTestMode + ".out";
+                    tempCar.strOutputParameterPathFileName = strTempFilePath + ".out";
                     tempCar.nWriteResultImage = 1;
                     tempCar.nOutputOffset = 0;
-                    tempCar.strRotatedDataPathFileName = filePathInTestMode + ".out.img";
+                    tempCar.strRotatedDataPathFileName = strTempFilePath + ".out.img";
                 }
 
-                bool retCode = AutoCardiacReorientationParams_InputFile.SaveCardiacReorientation_InputFile(filePathInTestMode + ".par", tempCar);
+                bool retCode = AutoCardiacReorientationParams_InputFile.SaveCardiacReorientation_InputFile(strTempFilePath + ".par", tempCar);
                 if (retCode)
                 {
-                    int nRet = AutoCardiacReorientation.Run(filePathInTestMode + ".par");
+                    int nRet = AutoCardiacReorientation.Run(strTempFilePath + ".par");
                     switch (nRet)
                     {
                         // Only this status reads the result file; any other status adds a null
@@ -457,7 +457,7 @@ namespace PostReconProcess
         /// </summary>
         public void doRegionExtraction(NovelInstance inst)
         {
-            List<NovelFrame> alist = inst.GetFrame_NM(1 /*one frame of 4 is enough*/);
+            List<NovelFrame> frames = inst.GetFrame_NM(1 /*one frame of 4 is enough*/);
             ushort[] newdata = utils.getPixelData4ParaHoleRecon(inst, 
                 nFrameIndex: 1, nStartRowInEcatForParaHole: inst.Height / 4, nEndRowInEcatForParaHole: 3 * inst.Height / 4);
 
@@ -471,7 +471,7 @@ namespace PostReconProcess
             {
                 using (BinaryWriter b = new BinaryWriter(File.Open("./original.raw", FileMode.Create)))
                 {
-                    foreach (NovelFrame frame in alist)
+                    foreach (NovelFrame frame in frames)
                     {
                         ushort[] data = frame.GetPixelData<ushort>();
                         b.Write(utils.GetBytes(data));
