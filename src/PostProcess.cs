@@ -38,11 +38,6 @@ namespace PostReconProcess
                 ushort[] originalData = inst.GetPixelData<ushort>();
                 ushort[] outputData = new ushort[originalData.Length];
 
-                int nFrameNum = inst.GetFrameCount();
-
-                int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
-                int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
-
                 int nWidth = inst.Width;
                 int nHeight = inst.Height;
                 int nNumSlices = inst.GetFrameCount();
@@ -113,11 +108,6 @@ namespace PostReconProcess
             {
                 ushort[] originalData = inst.GetPixelData<ushort>();
                 ushort[] outputData = new ushort[originalData.Length];
-
-                int nFrameNum = inst.GetFrameCount();
-
-                int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
-                int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
 
                 int nWidth = inst.Width;
                 int nHeight = inst.Height;
@@ -219,10 +209,6 @@ namespace PostReconProcess
                 ushort[] originalData = inst.GetPixelData<ushort>();
                 ushort[] thresholdedData = new ushort[originalData.Length];
 
-                int nFrameNum = inst.GetFrameCount();
-
-                int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
-                int nEnergyWindowsNum = inst.nmMultiframeModule.NumberOfEnergyWindows;
                 {
                     // Max() throws on an empty pixel array.
                     double dThresholdVal = dThresholdValInPercent * originalData.Max();
@@ -279,7 +265,6 @@ namespace PostReconProcess
             try
             {
                 int nFrameNum = inst.GetFrameCount();
-                int nDetectorNum = inst.nmMultiframeModule.NumberOfDetectors; //Philips data it is 3
                 ushort[] originalData = inst.GetPixelData<ushort>();
                 ushort[] processedData = new ushort[originalData.Length];
 
