@@ -63,9 +63,8 @@ namespace PostReconProcess
         {
             // Builds one flat key from the input path plus every numeric setting, e.g. offset 0,
             // 64x64x32, ID 2 gives "..._0_64_64_32_2_...", spacings to six decimals.
-            string params_string = this.strInputRawDataPathFileName + string.Format("AutoCardiacReorientation_{0:D}_{1:D}_{2:D}_{3:D}_{4:D}_{5:D}_{6:D}_{7:D}", this.nInputOffset, this.nWidth, this.nHeight, this.nNumberOfSlices, this.nManufacturerID, this.nWriteResultImage, this.nOutputOffset, this.nTimeSlotIdx)
+            return this.strInputRawDataPathFileName + string.Format("AutoCardiacReorientation_{0:D}_{1:D}_{2:D}_{3:D}_{4:D}_{5:D}_{6:D}_{7:D}", this.nInputOffset, this.nWidth, this.nHeight, this.nNumberOfSlices, this.nManufacturerID, this.nWriteResultImage, this.nOutputOffset, this.nTimeSlotIdx)
                 + string.Format("_{0:F6}_{1:F6}_{2:F6}", this.dPixelSpaceingAlongX, this.dPixelSpaceingAlongY, this.dPixelSpaceingAlongZ);
-            return params_string;
         }
     }
 }

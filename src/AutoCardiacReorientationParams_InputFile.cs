@@ -36,7 +36,7 @@ namespace PostReconProcess
         /// Each key is matched by substring against template lines, so a key that contains another
         /// earlier key would be found first.
         /// </summary>
-        public static readonly string[] ACR_PARAM_STRING = new string[13]
+        public static readonly string[] ACR_PARAM_STRING = new string[(int)ACRParam.ACR_TotalParamNum]
         {
             "InputRawDataPathFileName:=",
             "InputOffset:=",

@@ -365,7 +365,7 @@ namespace PostReconProcess
                     tempCar.nInputOffset = 0;
                     tempCar.nWidth = inst.Width;
                     tempCar.nHeight = inst.Height;
-                    tempCar.nNumberOfSlices = nSlicesPerTimeSlot; ;
+                    tempCar.nNumberOfSlices = nSlicesPerTimeSlot;
                     // PixelSpacing holds row spacing first, so X takes index 1 and Y takes index
                     // 0.
                     tempCar.dPixelSpaceingAlongX = inst.PixelSpacing[1];
@@ -398,7 +398,7 @@ namespace PostReconProcess
 
                         default:
                             {
-                                string strError = $"{(int)i}";
+                                string strError = $"{i}";
                                 if (nRet == 0x70320001)
                                 {
                                     strError += "读输入参数文件失败";
